@@ -49,8 +49,7 @@ namespace FlagStudio
     }
 
     /// <summary>
-    /// Paints a design into a flag's pixels. It reads only the design and its layers' glyphs and
-    /// pictures, so it may run on a pool thread.
+    /// Paints a design into a flag's pixels, reading only the design, so on any thread.
     /// </summary>
     internal static class Painter
     {
@@ -58,9 +57,8 @@ namespace FlagStudio
         const int Grid = 4;
 
         /// <summary>
-        /// The design at w by h: w*h*4 bytes of straight RGBA, the bottom row first, as
-        /// Texture2D.LoadRawTextureData takes them. Shown layers go on in list order over a clear
-        /// flag, the first at the bottom.
+        /// w*h*4 bytes of straight RGBA, bottom row first as LoadRawTextureData takes them; shown
+        /// layers go on in list order over a clear flag, the first at the bottom.
         /// </summary>
         public static byte[] Paint(Design d, int w, int h)
         {
@@ -127,11 +125,11 @@ namespace FlagStudio
             for (int q = 1; q < n; q++)
             {
                 // Where q's parabola meets the last kept one; kept ones it passes under are dropped.
-                double s = ((f[q] + q * q) - (f[v[k]] + v[k] * v[k])) / (2.0 * (q - v[k]));
-                while (s <= z[k])
+                double s;
+                for (; ; k--)
                 {
-                    k--;
                     s = ((f[q] + q * q) - (f[v[k]] + v[k] * v[k])) / (2.0 * (q - v[k]));
+                    if (s > z[k]) break;
                 }
                 k++; v[k] = q; z[k] = s; z[k + 1] = double.PositiveInfinity;
             }
@@ -143,10 +141,7 @@ namespace FlagStudio
             }
         }
 
-        /// <summary>
-        /// Lays one layer over the flag, premultiplied and top row first, looking only within its
-        /// turned box grown by the outline.
-        /// </summary>
+        /// <summary>Lays one layer on, looking only within its turned box grown by the outline.</summary>
         static void Lay(Layer l, float[] flag, int W, int H)
         {
             float w, h;
@@ -199,7 +194,8 @@ namespace FlagStudio
                     if (field != null)
                     {
                         float rx = x0 + x + 0.5f - cx, ry = y0 + y + 0.5f - cy;
-                        float e = g == null ? field[i] : Far(g, field, (rx * co + ry * si) / kg + g.w / 2f, (-rx * si + ry * co) / kg + g.h / 2f);
+                        float e = g == null ? field[i]
+                            : Far(g, field, (rx * co + ry * si) / kg + g.w / 2f, (-rx * si + ry * co) / kg + g.h / 2f);
                         // A cell's centre is half a cell from the edge of the ink beside it, so
                         // e is the distance from that edge in pixels: 1.5 cells at scale 2 is 2.
                         e = (e - 0.5f) * kg;
@@ -233,7 +229,7 @@ namespace FlagStudio
             return (u, v) => Math.Abs(u) <= w && Math.Abs(v) <= h && inside(u, v) ? 1f : 0f;
         }
 
-        /// <summary>Whether a point of the box (already tested to be in it) is in the layer's form.</summary>
+        /// <summary>Whether a point already in the box is in the layer's form.</summary>
         static Func<float, float, bool> Shape(Layer l, float w, float h)
         {
             float d = l.detail, least = Math.Min(w, h), half = d * least;
@@ -254,7 +250,8 @@ namespace FlagStudio
                 case Form.Ring: return (u, v) => { float s = Oval(u / w, v / h); return s <= 1f && s >= d * d; };
                 case Form.Crescent:
                 {
-                    // The box is 2 wide in these units, so a thinness of 0.8 bites with an oval 0.4 to the right.
+                    // The box is 2 wide in these units, so a thinness of 0.8 bites with an oval
+                    // 0.4 to the right.
                     float shift = 2f * (1f - d);
                     return (u, v) => Oval(u / w, v / h) <= 1f && Oval(u / w - shift, v / h) > 1f;
                 }
@@ -266,7 +263,8 @@ namespace FlagStudio
                 case Form.Triangle: return (u, v) => w * h - 2f * h * Math.Abs(u) + w * v >= 0f;
                 case Form.Chevron:
                 {
-                    // Within 2 * half of a side, which the sides' scale (their length over w) turns into this unit.
+                    // Within 2 * half of a side; e is that distance scaled by the sides' length
+                    // over w.
                     float thick = 2f * half * Mathf.Sqrt(w * w + 4f * h * h);
                     return (u, v) => { float e = w * h - 2f * h * Math.Abs(u) + w * v; return e >= 0f && e <= thick; };
                 }
@@ -285,8 +283,8 @@ namespace FlagStudio
 
         /// <summary>
         /// A star of n points reaching the box's oval, the first up, its inner corners at inner of
-        /// that. A point is folded beside its nearest point (0 to 36 degrees for five) and tested
-        /// against the one edge there, from the point (1, 0) to the inner corner.
+        /// that: a point is folded beside its nearest tip (0 to 36 degrees for five) and tested
+        /// against the one edge there.
         /// </summary>
         static Func<float, float, bool> Spike(float w, float h, int n, float inner)
         {
@@ -348,10 +346,7 @@ namespace FlagStudio
             return top + (under - top) * (y - j);
         }
 
-        /// <summary>
-        /// The sheet's distance field at (x, y) in cells; off the sheet, the field at its edge plus
-        /// the way there, since the ink lies within the sheet.
-        /// </summary>
+        /// <summary>The sheet's distance field at (x, y); off it, at its edge plus the way there.</summary>
         static float Far(Glyphs g, float[] field, float x, float y)
         {
             float ix = Mathf.Clamp(x, 0f, g.w), iy = Mathf.Clamp(y, 0f, g.h);

@@ -42,14 +42,16 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
-        /// <summary>The rect in screen pixels from the bottom left: a top rect (a canvas) is the screen.</summary>
+        /// <summary>The rect in screen pixels from the bottom left.</summary>
         internal Rect Placed
         {
             get
             {
+                // A canvas at the top covers the screen, and so does a parent that is no rect.
+                Rect p = new Rect(0, 0, Screen.width, Screen.height);
                 RectTransform up = parent as RectTransform;
-                if (up == null) return new Rect(0, 0, Screen.width, Screen.height);
-                Rect p = up.Placed;
+                if (parent == null || up == null && GetComponent<Canvas>() != null) return p;
+                if (up != null) p = up.Placed;
                 // Anchors at one point give a rect of sizeDelta; spread anchors add sizeDelta to
                 // the part of the parent between them.
                 float x0 = p.x + anchorMin.x * p.width, x1 = p.x + anchorMax.x * p.width;
