@@ -83,11 +83,8 @@ namespace FlagStudio.Tests
         [Fact]
         public void WidthSnapsTo512Or256()
         {
-            Assert.Equal(256, Design.Load(Node("FLAGDESIGN", "width", "300")).width);
-            Assert.Equal(256, Design.Load(Node("FLAGDESIGN", "width", "399")).width);
-            Assert.Equal(512, Design.Load(Node("FLAGDESIGN", "width", "400")).width);
-            Assert.Equal(512, Design.Load(Node("FLAGDESIGN", "width", "1024")).width);
-            Assert.Equal(512, Design.Load(Node("FLAGDESIGN")).width);
+            int Width(params string[] v) { return Design.Load(Node("FLAGDESIGN", v)).width; }
+            Assert.Equal((256, 256, 512, 512, 512), (Width("width", "300"), Width("width", "399"), Width("width", "400"), Width("width", "1024"), Width()));
         }
 
         [Fact]

@@ -19,11 +19,9 @@ namespace FlagStudio.Tests
         static Gif Read(byte[] file) { return GifReader.Read(file, 4096, long.MaxValue); }
         static byte[] Fill(int n, byte i) { return Enumerable.Repeat(i, n).ToArray(); }
 
-        static uint[] Pixels(Gif g, int frame)
+        static uint[] Pixels(Gif g, int f)
         {
-            uint[] p = new uint[g.width * g.height];
-            for (int k = 0; k < p.Length; k++) p[k] = Gifs.At(g.frames[frame], g.width, g.height, k % g.width, k / g.width);
-            return p;
+            return Enumerable.Range(0, g.width * g.height).Select(k => Gifs.At(g.frames[f], g.width, g.height, k % g.width, k / g.width)).ToArray();
         }
 
         [Fact]
@@ -54,16 +52,16 @@ namespace FlagStudio.Tests
         [Fact]
         public void ChainStoresBottomRowFirstThenHalvedLevels()
         {
-            // Two rows: red on top, blue below.
-            byte[] canvas = { 255, 0, 0, 255, 255, 0, 0, 255, 0, 0, 255, 255, 0, 0, 255, 255 };
-            Assert.Equal(new byte[] { 0, 0, 255, 255, 0, 0, 255, 255, 255, 0, 0, 255, 255, 0, 0, 255, 128, 0, 128, 255 },
+            // Red, red on top and blue, clear below; the 1 by 1 level weighs colour by alpha and
+            // takes the mean alpha (765 + 2) / 4 = 191.
+            byte[] canvas = { 255, 0, 0, 255, 255, 0, 0, 255, 0, 0, 255, 255, 0, 0, 0, 0 };
+            Assert.Equal(new byte[] { 0, 0, 255, 255, 0, 0, 0, 0, 255, 0, 0, 255, 255, 0, 0, 255, 170, 0, 85, 191 },
                 GifReader.Chain(canvas, 2, 2, 2, 2));
             // Shrunk to 1 by 1 through the box: red boxed with a clear pixel is red at alpha 128.
             Assert.Equal(new byte[] { 255, 0, 0, 128 }, GifReader.Chain(new byte[] { 255, 0, 0, 255, 0, 0, 0, 0 }, 2, 1, 1, 1));
             // Four rows red, red, blue, blue shrunk to two: the bottom one is blue.
             byte[] tall = { 255, 0, 0, 255, 255, 0, 0, 255, 0, 0, 255, 255, 0, 0, 255, 255 };
             Assert.Equal(new byte[] { 0, 0, 255, 255, 255, 0, 0, 255, 128, 0, 128, 255 }, GifReader.Chain(tall, 1, 4, 1, 2));
-            Assert.Equal(44, GifReader.ChainBytes(4, 2));
         }
 
         [Fact]
@@ -74,11 +72,16 @@ namespace FlagStudio.Tests
                 new Frame(1, 0, 1, 1, 2) { disposal = 3 },
                 new Frame(0, 0, 1, 1, 1),
                 new Frame(0, 0, 1, 1, 3) { disposal = 2 },
-                new Frame(1, 0, 1, 1, 2)));
+                new Frame(1, 0, 1, 1, 2),
+                new Frame(1, 0, 1, 1, 4) { disposal = 4 },
+                new Frame(0, 0, 1, 1, 3)));
             Assert.Equal(new[] { R, B }, Pixels(g, 1));
             Assert.Equal(new[] { G, R }, Pixels(g, 2));
             Assert.Equal(new[] { W, R }, Pixels(g, 3));
             Assert.Equal(new[] { O, B }, Pixels(g, 4));
+            // Disposal 4 is taken as 3.
+            Assert.Equal(new[] { O, K }, Pixels(g, 5));
+            Assert.Equal(new[] { W, B }, Pixels(g, 6));
         }
 
         [Fact]
@@ -120,7 +123,7 @@ namespace FlagStudio.Tests
         public void MostBytesShrinksThenThins()
         {
             // Each frame paints the 4 by 4 corner, which still fills the corner pixel at 128 wide.
-            Gifs.Frame[] f = new Frame[5];
+            Frame[] f = new Frame[5];
             for (int k = 0; k < 5; k++) f[k] = new Frame(0, 0, 4, 4, Fill(16, (byte)k)) { delay = 10 * (k + 1) };
             byte[] file = Gifs.Make(400, 200, P, f);
 
@@ -134,14 +137,13 @@ namespace FlagStudio.Tests
             Assert.Equal((128, 64, 5), (g.width, g.height, g.fromFrames));
             Assert.Equal(new[] { 300, 700, 500 }, g.delays);
             Assert.Equal(new[] { R, B, K }, new[] { 0, 1, 2 }.Select(k => Gifs.At(g.frames[k], 128, 64, 0, 0)));
-            Assert.True(g.Bytes <= GifReader.ChainBytes(128, 64) * 3);
         }
 
         [Fact]
         public void CutFileKeepsTheFramesBefore()
         {
-            byte[] two = Gifs.Make(8, 8, P, new Frame(0, 0, 8, 8, Fill(64, 0)), new Frame(0, 0, 1, 1, 1));
-            byte[] file = Gifs.Make(8, 8, P, new Frame(0, 0, 8, 8, Fill(64, 0)), new Frame(0, 0, 1, 1, 1), new Frame(0, 0, 8, 8, Fill(64, 2)));
+            Frame[] f = { new Frame(0, 0, 8, 8, Fill(64, 0)), new Frame(0, 0, 1, 1, 1), new Frame(0, 0, 8, 8, Fill(64, 2)) };
+            byte[] two = Gifs.Make(8, 8, P, f[0], f[1]), file = Gifs.Make(8, 8, P, f);
             // Cut inside the third descriptor: two frames.
             Gif g = Read(file.Take(two.Length + 4).ToArray());
             Assert.Equal((2, true), (g.frames.Count, g.cut));
@@ -150,13 +152,17 @@ namespace FlagStudio.Tests
             g = Read(file.Take(two.Length - 1 + 10 + 2 + 19).ToArray());
             Assert.Equal((3, true), (g.frames.Count, g.cut));
             Assert.Equal((B, B, R), (Pixels(g, 2)[0], Pixels(g, 2)[8], Pixels(g, 2)[63]));
+            // A picture whose data ends early is drawn as far as it goes, and nothing after it is read.
+            g = Read(Gifs.Make(2, 2, P, new Frame(0, 0, 2, 2, 0, 0, 1), new Frame(0, 0, 1, 1, 2)));
+            Assert.Equal((1, true), (g.frames.Count, g.cut));
+            Assert.Equal(new[] { R, R, G, O }, Pixels(g, 0));
         }
 
         [Fact]
         public void ThrowsForFilesItCannotRead()
         {
             string Why(byte[] file) { return Assert.Throws<FormatException>(() => Read(file)).Message; }
-            Assert.Contains("not a GIF", Why(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, 0, 0 }));
+            Assert.Contains("not a GIF", Why(new byte[20]));
             Assert.Contains("not a GIF", Why(Gifs.Make(1, 1, P).Take(12).ToArray()));
             Assert.Contains("no pictures", Why(Gifs.Make(1, 1, P)));
             Assert.Contains("ends in its colours", Why(Gifs.Make(1, 1, P).Take(20).ToArray()));

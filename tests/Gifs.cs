@@ -1,9 +1,8 @@
 /*
  * Makes real GIF files for test data: a screen with an optional global colour table, then per
- * frame an optional graphic control block, the image descriptor, an optional local table, and the
- * indices LZW-coded with literal codes only. A clear code comes often enough that the code width
- * never grows past least + 1, and data goes in sub-blocks of at most 255 bytes. Interlaced frames
- * take their indices in top-down rows and write them in the four-pass order.
+ * frame an optional graphic control block, the descriptor, an optional local table and the indices
+ * LZW-coded with literal codes only, in sub-blocks of at most 255 bytes. Interlaced frames take
+ * top-down rows and write them in the four-pass order.
  */
 using System;
 using System.Collections.Generic;
@@ -13,8 +12,8 @@ namespace FlagStudio.Tests
     internal static class Gifs
     {
         /// <summary>
-        /// One picture. palette is this frame's local table as RGB triples, null for none. The
-        /// control block is written only when delay, disposal or transparent differ from 0, 0, -1.
+        /// One picture; palette is its local table, null for none. The control block is written
+        /// only when delay, disposal or transparent differ from 0, 0, -1.
         /// </summary>
         internal sealed class Frame
         {
@@ -30,7 +29,7 @@ namespace FlagStudio.Tests
             }
         }
 
-        /// <summary>A w by h screen; palette is the global table as RGB triples, null for none.</summary>
+        /// <summary>palette is the global table as RGB triples, null for none.</summary>
         public static byte[] Make(int w, int h, byte[] palette, params Frame[] frames)
         {
             List<byte> o = new List<byte>();
@@ -51,7 +50,7 @@ namespace FlagStudio.Tests
                 Short(o, f.x); Short(o, f.y); Short(o, f.w); Short(o, f.h);
                 o.Add((byte)((f.palette != null ? 0x80 | Bits(f.palette) : 0) | (f.interlaced ? 0x40 : 0)));
                 Table(o, f.palette);
-                // The code size covers the table in use and every index given, and is at least 2.
+                // The code size covers the table in use and every index given.
                 byte[] used = f.palette ?? palette;
                 int top = used == null ? 2 : 2 << Bits(used);
                 foreach (byte i in f.indices) top = Math.Max(top, i + 1);
@@ -71,10 +70,7 @@ namespace FlagStudio.Tests
             return o.ToArray();
         }
 
-        /// <summary>
-        /// Pixel (x, y) of a chain's full level, y counted from the top, as 0xRRGGBBAA; chains
-        /// store the bottom row first.
-        /// </summary>
+        /// <summary>Pixel (x, y) of a chain's full level, y from the top, as 0xRRGGBBAA.</summary>
         public static uint At(byte[] chain, int w, int h, int x, int y)
         {
             int o = ((h - 1 - y) * w + x) * 4;

@@ -129,7 +129,8 @@ namespace FlagStudio.Tests
             Assert.Equal("001110", Ink(Shape(Form.Ring), 0f, 0f, .5f, 0f, .85f, 0f, 0f, -.85f, .65f, .65f, .75f, .75f));
             // Bars 40 px thick both ways (a quarter of 160): 16.8 and 16 px off the middle in, 24 out.
             Assert.Equal("1111000", Ink(Shape(Form.Cross, 1.2f), 0f, -.9f, .9f, 0f, .14f, .9f, .9f, .2f, .2f, .9f, .9f, .3f, -.9f, -.8f));
-            Assert.Equal("1111100", Ink(Shape(Form.Saltire, 1.2f), .9f, .9f, -.9f, .9f, .9f, -.9f, -.9f, -.9f, 0f, 0f, 0f, .8f, .8f, 0f));
+            // Both diagonals, bars 40 px thick: on the upright through the middle, 16 px off them is in, 24 out.
+            Assert.Equal("11111100", Ink(Shape(Form.Saltire, 1.2f), .9f, .9f, -.9f, .9f, .9f, -.9f, -.9f, -.9f, 0f, 0f, 0f, .24f, 0f, .36f, .8f, 0f));
             // Thick at the left, bitten at the middle and right, a horn just under the top; thinner at .9.
             Layer moon = Shape(Form.Crescent);
             Assert.Equal("100111", Ink(moon, -.8f, 0f, 0f, 0f, .9f, 0f, 0f, -.97f, 0f, .97f, -.7f, 0f));
