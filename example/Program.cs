@@ -72,7 +72,7 @@ static class Program
                 Console.WriteLine("in " + scene);
                 break;
             case "page":
-                Console.WriteLine(Keystone.Kit.Page("Flag Studio") ? "the mod's page is open" : "the mod's page is closed");
+                Console.WriteLine(Keystone.Kit.Page("Flag Studio") ? "the mod's page is open:\n" + Keystone.Kit.Find("Flag Studio") : "the mod's page is closed");
                 break;
             case "click":
             case "slide":

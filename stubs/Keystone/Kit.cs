@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text;
 using UnityEngine;
 
 namespace Keystone
@@ -94,6 +95,16 @@ namespace Keystone
             if (value == null) kept.Remove(key); else kept[key] = value;
         }
 
+        /// <summary>The page as text, for a host with no screen: each setting, its key and value, then the status line.</summary>
+        public override string ToString()
+        {
+            StringBuilder page = new StringBuilder(name + " " + version);
+            foreach (Setting s in settings) page.Append("\n  ").Append(s.advanced ? "(advanced) " : "").Append(s.label).Append(" [").Append(s.key).Append("]: ").Append(s.Shown);
+            string status = Status != null ? Status() : "";
+            if (status.Length > 0) page.Append("\n  ").Append(status);
+            return page.ToString();
+        }
+
         public string Kept(string key)
         {
             string value;
@@ -108,12 +119,14 @@ namespace Keystone
         internal bool advanced;
         internal Setting(string key, string label) { this.key = key; this.label = label; }
         internal abstract void Draw();
+        internal abstract string Shown { get; }
     }
 
     public sealed class Toggle : Setting
     {
         internal Toggle(string key, string label) : base(key, label) { }
         public bool Value { get; set; }
+        internal override string Shown { get { return Value ? "on" : "off"; } }
         internal override void Draw() { Value = GUILayout.Toggle(Value, label); }
     }
 
@@ -131,13 +144,14 @@ namespace Keystone
 
         /// <summary>Kept within its range: 5 on a slider of 0.25 to 4 is 4.</summary>
         public float Value { get { return value; } set { this.value = Mathf.Clamp(value, least, most); } }
+        internal override string Shown { get { return Value.ToString("F" + decimals, CultureInfo.InvariantCulture) + unit; } }
 
         internal override void Draw()
         {
             GUILayout.Label(label);
             GUILayout.BeginHorizontal();
             Value = GUILayout.HorizontalSlider(Value, least, most);
-            GUILayout.Label(Value.ToString("F" + decimals, CultureInfo.InvariantCulture) + unit, Host.Number);
+            GUILayout.Label(Shown, Host.Number);
             GUILayout.EndHorizontal();
         }
     }
@@ -149,6 +163,7 @@ namespace Keystone
 
         /// <summary>True in the frame its key goes down; never while it has no key.</summary>
         public bool Pressed { get { return bound != KeyCode.None && Input.GetKeyDown(bound); } }
+        internal override string Shown { get { return bound == KeyCode.None ? "none" : bound.ToString(); } }
 
         /// <summary>A field named by the setting's key, where the name of a key, such as F8, binds it.</summary>
         internal override void Draw()
