@@ -122,8 +122,9 @@ namespace FlagStudio.Tests
             box.detail = .5f;
             Assert.Equal("11110", Ink(box, 0f, 0f, .95f, 0f, 0f, .95f, .85f, .85f, .95f, .95f));
             Assert.Equal("11110", Ink(Shape(Form.Ellipse, 1.2f), 0f, 0f, .9f, 0f, 0f, .9f, .65f, .65f, .75f, .75f));
-            // The first point up; straight down lies between two points, the lower points' tips are in.
-            Assert.Equal("11010", Ink(Shape(Form.Star), 0f, 0f, 0f, -.9f, 0f, .9f, .47f, .647f, .47f, -.647f));
+            // The first point up; straight down lies between two points, a lower tip is in, and the notch
+            // beside the top point is clear from its inner corner at .38 out: at .5 it is clear.
+            Assert.Equal("11010", Ink(Shape(Form.Star), 0f, 0f, 0f, -.9f, 0f, .9f, .47f, .647f, .294f, -.405f));
             Assert.Equal("111100", Ink(Shape(Form.Triangle), 0f, -.9f, 0f, .9f, .9f, .9f, .3f, -.2f, .6f, -.2f, -.6f, -.2f));
             Assert.Equal("11110", Ink(Shape(Form.Diamond), 0f, 0f, .9f, 0f, 0f, -.9f, .4f, .4f, .6f, .6f));
             Assert.Equal("001110", Ink(Shape(Form.Ring), 0f, 0f, .5f, 0f, .85f, 0f, 0f, -.85f, .65f, .65f, .75f, .75f));
@@ -168,11 +169,12 @@ namespace FlagStudio.Tests
         [Fact]
         public void OutlineIsABandOfLineRoundTheInk()
         {
-            // An 80 px box at (160, 100), outlined .05 of 200 px: red 5 px out, clear 15 px out, and
-            // round at the corner: (5, 6) px off it is 7.1 away, (10, 10) is 14.1.
+            // An 80 px box, pixels 120 to 199 across, outlined .05 of 200 px: its band is the 10 pixels
+            // 200 to 209, in red, and 210 is clear; round at the corner, (5, 6) px off is 7.1 away, in
+            // it, and (10, 11) is 14.9, out.
             var at = Flag(new Layer { w = .4f, h = .4f, detail = 0f, outline = .05f, line = Red });
-            Assert.Equal("FFFFFFFF FF0000FF 00000000 FF0000FF 00000000",
-                string.Join(" ", at(.61f, .5f), at(.64f, .5f), at(.672f, .5f), at(.64f, .725f), at(.656f, .75f)));
+            Assert.Equal("FFFFFFFF FF0000FF FF0000FF 00000000 FF0000FF 00000000",
+                string.Join(" ", at(.61f, .5f), at(.64f, .5f), at(209.5f / 320, .5f), at(210.5f / 320, .5f), at(.64f, .725f), at(.656f, .75f)));
         }
 
         [Fact]
