@@ -349,11 +349,12 @@ namespace FlagStudio
                 }
             }
             // Files that have been taken away are forgotten, so a new one with the same name
-            // is the new one.
+            // is the new one. A file still on disk in a folder not walked yet, such as the first
+            // flag saved into a new FlagStudio/Flags, keeps the record Wrote gave it.
             if (present.Count < seen.Count)
             {
                 List<string> gone = new List<string>();
-                foreach (string path in seen.Keys) if (!present.Contains(path)) gone.Add(path);
+                foreach (string path in seen.Keys) if (!present.Contains(path) && !File.Exists(path)) gone.Add(path);
                 foreach (string path in gone) seen.Remove(path);
             }
             return soonest;

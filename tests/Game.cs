@@ -18,7 +18,7 @@ namespace FlagStudio.Tests
     [CollectionDefinition("Game")]
     public sealed class GameCollection : ICollectionFixture<Game> { }
 
-    public sealed class Game
+    public sealed class Game : IDisposable
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "flagstudio-tests-" + Environment.ProcessId);
         public static string GameData { get { return Path.Combine(Root, "GameData"); } }
@@ -35,6 +35,11 @@ namespace FlagStudio.Tests
             AddonLoader.Start(typeof(Studio).Assembly);
             HighLogic.LoadScene(GameScenes.SPACECENTER);
             Frames(2);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
         public static void Frames(int count)

@@ -164,10 +164,18 @@ namespace FlagStudio.Tests
             // Start 1's top band is dark blue, its bottom one orange.
             Assert.True(Same(new Color32(0x1B, 0x2A, 0x49, 255), Game.Pixel(shown, 256, 300)));
             Assert.True(Same(new Color32(0xF2, 0x8C, 0x28, 255), Game.Pixel(shown, 256, 20)));
-            // The watcher does not read back what the mod wrote.
-            int changed = Live.Reloaded + Live.Added;
-            Game.Until(() => false, 2.5f);
-            Assert.Equal(changed, Live.Reloaded + Live.Added);
+            // The watcher does not read back what the mod wrote, even once it has walked the new
+            // FlagStudio/Flags, which it does every twenty seconds.
+            StringWriter log = new StringWriter();
+            TextWriter was = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Assert.True(Game.Until(() => Live.Describe().StartsWith("Watching 3 flag folders"), 25f));
+                Game.Until(() => false, 1.5f);
+            }
+            finally { Console.SetOut(was); }
+            Assert.DoesNotContain("Saved bands changed", log.ToString());
             // Opened again from the list, then forgotten: its flag stays.
             Designing(0);
             Game.Click("New, open…");
@@ -181,6 +189,21 @@ namespace FlagStudio.Tests
             Game.Click("Sure?");
             Assert.False(File.Exists(cfg));
             Assert.True(File.Exists(png));
+            Studio.Probe("close");
+        }
+
+        [Fact]
+        public void WordsArePaintedFromAnInstalledFont()
+        {
+            // Start 4's words, KERBAL in white, 0.58 of the way down.
+            Designing(4);
+            Assert.Equal("the font is DejaVu Serif", Designer.Test("font DejaVu Serif"));
+            Game.Click("flagstudio:name", "Emblem");
+            Game.Click("Save");
+            Texture2D shown = Game.Texture("FlagStudio/Flags/Emblem");
+            int white = 0, row = 319 - (int)(0.58f * 320);
+            for (int x = 0; x < 512; x++) if (Same(new Color32(255, 255, 255, 255), Game.Pixel(shown, x, row))) white++;
+            Assert.InRange(white, 20, 250);
             Studio.Probe("close");
         }
 
