@@ -154,12 +154,12 @@ namespace FlagStudio.Tests
         public void SaveWritesTheFlagAndItsDesignAndPutsItIntoTheGame()
         {
             Designing(1);
-            Game.Click("flagstudio:name", "Saved: bands!");
+            Game.Click("flagstudio:name", "A banded: flag!");
             Game.Click("Save");
-            string png = Path.Combine(Game.GameData, "FlagStudio", "Flags", "Saved bands.png"), cfg = Path.Combine(Designs, "Saved bands.cfg");
+            string png = Path.Combine(Game.GameData, "FlagStudio", "Flags", "A banded flag.png"), cfg = Path.Combine(Designs, "A banded flag.cfg");
             Assert.True(File.Exists(png));
             Assert.True(File.Exists(cfg));
-            Texture2D shown = Game.Texture("FlagStudio/Flags/Saved bands");
+            Texture2D shown = Game.Texture("FlagStudio/Flags/A banded flag");
             Assert.Equal(512, shown.width);
             // Start 1's top band is dark blue, its bottom one orange.
             Assert.True(Same(new Color32(0x1B, 0x2A, 0x49, 255), Game.Pixel(shown, 256, 300)));
@@ -175,12 +175,13 @@ namespace FlagStudio.Tests
                 Game.Until(() => false, 1.5f);
             }
             finally { Console.SetOut(was); }
-            Assert.DoesNotContain("Saved bands changed", log.ToString());
-            // Opened again from the list, then forgotten: its flag stays.
+            Assert.DoesNotContain("A banded flag changed", log.ToString());
+            // Opened again from the list, then forgotten (first in the list, so its Forget is the
+            // first one): its flag stays.
             Designing(0);
             Game.Click("New, open…");
             Game.Frames(1);
-            Game.Click("Saved bands");
+            Game.Click("A banded flag");
             Game.Frames(1);
             Assert.StartsWith("Box, 3 stripes", Designer.Test("layers").TrimStart('*'));
             Game.Click("New, open…");
