@@ -20,6 +20,7 @@ namespace FlagStudio.Tests
 
     public sealed class Game : IDisposable
     {
+        public static readonly Color32 Green = new Color32(0, 200, 0, 255), Red = new Color32(220, 0, 0, 255);
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "flagstudio-tests-" + Environment.ProcessId);
         public static string GameData { get { return Path.Combine(Root, "GameData"); } }
 
@@ -59,6 +60,9 @@ namespace FlagStudio.Tests
             }
             return true;
         }
+
+        /// <summary>Runs frames for the given real seconds.</summary>
+        public static void Wait(float seconds) { Until(() => false, seconds); }
 
         /// <summary>The host's input for one frame: a press of text, or a value for a slider or a field.</summary>
         public static void Click(string text, string value = null)

@@ -17,7 +17,6 @@ namespace FlagStudio.Tests
         static readonly byte[] P = { 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 255, 0, 0, 0, 255, 255, 0 };
 
         static Gif Read(byte[] file) { return GifReader.Read(file, 4096, long.MaxValue); }
-        static byte[] Fill(int n, byte i) { return Enumerable.Repeat(i, n).ToArray(); }
 
         static uint[] Pixels(Gif g, int f)
         {
@@ -110,7 +109,7 @@ namespace FlagStudio.Tests
         {
             // 32 by 16 with largest 8 gives 16 by 8, each pixel a 2 by 2 box: red in one corner of
             // its box gives alpha (255 + 2) / 4 = 64.
-            byte[] i = Fill(32 * 16, 5);
+            byte[] i = Gifs.Fill(32 * 16, 5);
             i[0] = 0;
             for (int y = 0; y < 16; y++) for (int x = 16; x < 32; x++) i[y * 32 + x] = 2;
             Gif g = GifReader.Read(Gifs.Make(32, 16, P, new Frame(0, 0, 32, 16, i) { transparent = 5 }), 8, long.MaxValue);
@@ -124,7 +123,7 @@ namespace FlagStudio.Tests
         {
             // Each frame paints the 4 by 4 corner, which still fills the corner pixel at 128 wide.
             Frame[] f = new Frame[5];
-            for (int k = 0; k < 5; k++) f[k] = new Frame(0, 0, 4, 4, Fill(16, (byte)k)) { delay = 10 * (k + 1) };
+            for (int k = 0; k < 5; k++) f[k] = new Frame(0, 0, 4, 4, Gifs.Fill(16, (byte)k)) { delay = 10 * (k + 1) };
             byte[] file = Gifs.Make(400, 200, P, f);
 
             // Half the bytes halves the sides: 200 by 100 fits, so no frame is dropped.
@@ -142,7 +141,7 @@ namespace FlagStudio.Tests
         [Fact]
         public void CutFileKeepsTheFramesBefore()
         {
-            Frame[] f = { new Frame(0, 0, 8, 8, Fill(64, 0)), new Frame(0, 0, 1, 1, 1), new Frame(0, 0, 8, 8, Fill(64, 2)) };
+            Frame[] f = { new Frame(0, 0, 8, 8, Gifs.Fill(64, 0)), new Frame(0, 0, 1, 1, 1), new Frame(0, 0, 8, 8, Gifs.Fill(64, 2)) };
             byte[] two = Gifs.Make(8, 8, P, f[0], f[1]), file = Gifs.Make(8, 8, P, f);
             // Cut inside the third descriptor: two frames.
             Gif g = Read(file.Take(two.Length + 4).ToArray());

@@ -70,6 +70,9 @@ namespace FlagStudio.Tests
             return o.ToArray();
         }
 
+        /// <summary>n indices of one colour, a frame of a single colour.</summary>
+        public static byte[] Fill(int n, byte i) { byte[] b = new byte[n]; for (int k = 0; k < n; k++) b[k] = i; return b; }
+
         /// <summary>Pixel (x, y) of a chain's full level, y from the top, as 0xRRGGBBAA.</summary>
         public static uint At(byte[] chain, int w, int h, int x, int y)
         {

@@ -17,7 +17,7 @@ namespace FlagStudio.Tests
     [Collection("Game")]
     public sealed class JobTests
     {
-        static readonly Color32 Green = new Color32(0, 200, 0, 255), Red = new Color32(220, 0, 0, 255), Blue = new Color32(0, 0, 230, 255);
+        static readonly Color32 Green = Game.Green, Red = Game.Red, Blue = new Color32(0, 0, 230, 255);
 
         static bool Same(Color32 a, Color32 b) { return Math.Abs(a.r - b.r) < 4 && Math.Abs(a.g - b.g) < 4 && Math.Abs(a.b - b.b) < 4 && Math.Abs(a.a - b.a) < 4; }
 
@@ -81,7 +81,7 @@ namespace FlagStudio.Tests
             byte[] palette = { 220, 0, 0, 0, 0, 230 };
             Game.Drop("Pack/Flags/Wave.gif", Gifs.Make(4, 4, palette,
                 new Gifs.Frame(0, 0, 4, 4, new byte[16]) { delay = 10 },
-                new Gifs.Frame(0, 0, 4, 4, Fill(16, 1)) { delay = 20 }));
+                new Gifs.Frame(0, 0, 4, 4, Gifs.Fill(16, 1)) { delay = 20 }));
             Assert.True(Game.Until(() => Moving.Plays("Pack/Flags/Wave")));
             Texture2D shown = Game.Texture("Pack/Flags/Wave");
             Time.captureDeltaTime = 0.05f;
@@ -107,8 +107,6 @@ namespace FlagStudio.Tests
                 Keystone.Kit.Page(Studio.Name);
             }
         }
-
-        static byte[] Fill(int n, byte v) { byte[] b = new byte[n]; for (int i = 0; i < n; i++) b[i] = v; return b; }
 
         [Fact]
         public void TheDesignerOpensFromEachPlaceAndKeepsItsWork()
@@ -172,7 +170,7 @@ namespace FlagStudio.Tests
             try
             {
                 Assert.True(Game.Until(() => Live.Describe().StartsWith("Watching 3 flag folders"), 25f));
-                Game.Until(() => false, 1.5f);
+                Game.Wait(1.5f);
             }
             finally { Console.SetOut(was); }
             Assert.DoesNotContain("A banded flag changed", log.ToString());
@@ -264,7 +262,7 @@ namespace FlagStudio.Tests
                     Designer.Test("blocker"));
                 Studio.Probe("close");
                 Game.Frames(3);
-                Assert.StartsWith("0 kept", Designer.Test("blocker").Replace("the designer is closed", ""));
+                Assert.StartsWith("0 kept", Blocker.Said());
             }
             finally
             {

@@ -15,9 +15,7 @@ namespace FlagStudio.Tests
     [Collection("Game")]
     public sealed class LiveTests
     {
-        static readonly Color32 Green = new Color32(0, 200, 0, 255), Red = new Color32(220, 0, 0, 255);
-
-        static void Wait(float seconds) { Game.Until(() => false, seconds); }
+        static readonly Color32 Green = Game.Green, Red = Game.Red;
 
         [Fact]
         public void AFileIsReadOnlyOnceItStopsChanging()
@@ -26,7 +24,7 @@ namespace FlagStudio.Tests
             // Written again every 150 ms for two seconds: never half a second unchanged.
             for (int i = 0; i < 14; i++)
             {
-                Wait(0.15f);
+                Game.Wait(0.15f);
                 File.WriteAllBytes(path, Game.Png(8 + i % 2, 8, Green));
                 Assert.Null(Game.Texture("Pack/Flags/Busy"));
             }
@@ -40,7 +38,7 @@ namespace FlagStudio.Tests
             int failed = Live.Failed;
             string path = Game.Drop("Pack/Flags/Half.png", whole.AsSpan(0, whole.Length - 12).ToArray());
             // Five tries, about a second apart.
-            Wait(2.5f);
+            Game.Wait(2.5f);
             Assert.Equal(failed, Live.Failed);
             Assert.True(Game.Until(() => Live.Failed > failed, 8f));
             Assert.Contains("Half.png is not a whole PNG or JPG", Live.Describe());
@@ -72,7 +70,7 @@ namespace FlagStudio.Tests
             Game.Drop("Pack/PluginData/Flags/Kept.png", Game.Png(8, 8, Green));
             Game.Drop("Pack/Flags/Seen.png", Game.Png(8, 8, Green));
             Assert.True(Game.Until(() => Game.Texture("Pack/Flags/Seen") != null));
-            Wait(1.5f);
+            Game.Wait(1.5f);
             Assert.Null(Game.Texture("Pack/PluginData/Flags/Kept"));
 
             Keystone.Kit.Page(Studio.Name);
@@ -81,7 +79,7 @@ namespace FlagStudio.Tests
                 Game.Click("Flags change as you save them");
                 Assert.False(Studio.Watching);
                 Game.Drop("Pack/Flags/Off.png", Game.Png(8, 8, Green));
-                Wait(2.5f);
+                Game.Wait(2.5f);
                 Assert.Null(Game.Texture("Pack/Flags/Off"));
                 Assert.StartsWith("Not watching the flag folders.", Live.Describe());
             }
