@@ -14,7 +14,7 @@ using UnityEngine;
 
 static class Program
 {
-    const string Help = "wait SECONDS | scene NAME | page | click TEXT | slide LABEL VALUE | type NAME TEXT | key KEYCODE | lock NAME | unlock NAME | quit | anything else goes to Studio.Probe";
+    const string Help = "wait SECONDS | scene NAME | page | click TEXT | slide LABEL VALUE | type NAME TEXT | key KEYCODE | drag X1 Y1 X2 Y2 | lock NAME | unlock NAME | quit | anything else goes to Studio.Probe";
 
     static int Main(string[] args)
     {
@@ -94,11 +94,27 @@ static class Program
                 if (!Enum.TryParse(rest, true, out key)) { Console.WriteLine("no key " + rest); break; }
                 Input.Press(key);
                 break;
+            case "drag":
+            {
+                // Four numbers, in screen pixels from the top left; the press, the drag and the
+                // release take a frame each.
+                string[] at = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                float[] p = new float[4];
+                bool read = at.Length == 4;
+                for (int i = 0; read && i < 4; i++) read = float.TryParse(at[i], NumberStyles.Float, CultureInfo.InvariantCulture, out p[i]);
+                if (!read) { Console.WriteLine("drag X1 Y1 X2 Y2"); break; }
+                Input.Drag(new Vector2(p[0], p[1]), new Vector2(p[2], p[3]));
+                Frame(3);
+                return true;
+            }
+            // The game's flag browser holds its own lock while it is open.
             case "lock":
-                InputLockManager.SetControlLock(ControlTypes.All, rest);
+                if (rest == "FlagBrowser") FlagBrowser.Open();
+                else InputLockManager.SetControlLock(ControlTypes.All, rest);
                 break;
             case "unlock":
-                InputLockManager.RemoveControlLock(rest);
+                if (rest == "FlagBrowser") FlagBrowser.Close();
+                else InputLockManager.RemoveControlLock(rest);
                 break;
             default:
                 Console.WriteLine(Studio.Probe(line));

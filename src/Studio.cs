@@ -358,7 +358,7 @@ namespace FlagStudio
                     int frames = 90;
                     // A frame count is taken only from a third or later word. "film Some/Flag out
                     // 120" films 120 frames into out, while "film Some/Flag out" keeps 90.
-                    if (verb == "film" && words.Count > 2 && Int32.TryParse(words[words.Count - 1], out frames)) { words.RemoveAt(words.Count - 1); }
+                    if (verb == "film" && words.Count > 2 && Int32.TryParse(words[words.Count - 1], out int counted)) { frames = counted; words.RemoveAt(words.Count - 1); }
                     if (words.Count < 2) { return verb + " URL PATH" + (verb == "film" ? " FRAMES" : ""); }
                     string path = words[words.Count - 1];
                     // The path is always the last word, so it can't hold spaces. Everything before

@@ -8,8 +8,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 namespace FlagStudio.Tests
@@ -243,32 +241,58 @@ namespace FlagStudio.Tests
         [Fact]
         public void TheShieldCoversTheWindow()
         {
-            // A button of the game's under the middle of the screen, where the window is.
-            GameObject ui = new GameObject("Game's interface", typeof(RectTransform));
-            ui.AddComponent<Canvas>();
-            GameObject button = new GameObject("Launch", typeof(RectTransform));
-            button.transform.SetParent(ui.transform, false);
-            ((RectTransform)button.transform).sizeDelta = new Vector2(100, 40);
-            button.AddComponent<Selectable>();
-            button.AddComponent<Image>();
-            GameObject events = new GameObject("EventSystem");
-            events.AddComponent<EventSystem>();
+            // The game's flag browser, 600 by 400 in the middle of the scene's canvas, under the
+            // middle of the screen where the window opens.
+            Studio.Probe("close");
+            FlagBrowser.Open();
             try
             {
+                // The button beside sits 6 points below the browser's foot at 740, so its 64
+                // points end 270 pixels from the bottom.
+                Assert.True(Game.Until(() => Blocker.Said().StartsWith("1 kept from the game's interface (pixels from the bottom left): [800, 270, 320 x 64]")));
                 Designing(0);
                 Game.Frames(3);
-                // The 960 by 656 window centred on a 1920 by 1080 screen.
-                Assert.Equal("1 kept from the game's interface (pixels from the bottom left): [480, 212, 960 x 656]; the pointer over the interface: False; 1 of the game's controls under them, 1 of those kept from clicks",
-                    Designer.Test("blocker"));
+                // The 960 by 656 window centred on a 1920 by 1080 screen, over every flag's button.
+                Match said = Regex.Match(Designer.Test("blocker"), @"^1 kept from the game's interface \(pixels from the bottom left\): \[480, 212, 960 x 656\]; the pointer over the interface: False; (\d+) of the game's controls under them, (\d+) of those kept from clicks$");
+                Assert.True(said.Success);
+                Assert.NotEqual("0", said.Groups[1].Value);
+                Assert.Equal(said.Groups[1].Value, said.Groups[2].Value);
+                // Closed, the browser lets its lock go, and nothing is covered.
+                FlagBrowser.Close();
                 Studio.Probe("close");
                 Game.Frames(3);
                 Assert.StartsWith("0 kept", Blocker.Said());
+                Assert.False(InputLockManager.lockStack.ContainsKey("FlagBrowser"));
             }
             finally
             {
-                UnityEngine.Object.Destroy(ui);
-                UnityEngine.Object.Destroy(events);
-                EventSystem.current = null;
+                FlagBrowser.Close();
+                Studio.Probe("close");
+            }
+        }
+
+        [Fact]
+        public void APressOnThePreviewPicksTheLayerUnderItAndADragMovesIt()
+        {
+            // Start 3: the field, and over it the star, chosen, whose 0.62-high box is 99.2 points
+            // either way of the preview's middle, at 736, 372 on the screen. Turned 45 degrees, a
+            // point 90 right and 90 down of its middle is in the upright box but not the turned
+            // one, so the press there picks the field, and 51.2 points across 512 move it 0.1.
+            Designing(3);
+            Game.Click("Turned", "45");
+            try
+            {
+                Input.Drag(new Vector2(826, 462), new Vector2(877.2f, 462));
+                Game.Frames(3);
+                Assert.Equal("*Box; Star; ", Designer.Test("layers"));
+                Studio.Probe("close");
+                Design kept = Design.Load(ConfigNode.Load(Path.Combine(Designs, "_working.cfg")).GetNode("FLAGDESIGN"));
+                Assert.Equal(0.6f, kept.layers[0].x, 3);
+                Assert.Equal(0.5f, kept.layers[1].x, 3);
+            }
+            finally
+            {
+                Input.mousePosition = Vector3.zero;
                 Studio.Probe("close");
             }
         }
@@ -289,6 +313,11 @@ namespace FlagStudio.Tests
                 Game.Frames(4);
                 Assert.True(File.Exists(Path.Combine(folder, "f00002.jpg")));
                 Assert.Equal(3, File.ReadAllLines(Path.Combine(folder, "times.txt")).Length);
+                // A URL with a space and no count keeps the 90 frames.
+                GameDatabase.TextureInfo spaced = new GameDatabase.TextureInfo(null, Game.Texture("Squad/Flags/default"), false, true, false) { name = "Squad/Flags/the default" };
+                GameDatabase.Instance.databaseTexture.Add(spaced);
+                Assert.StartsWith("filming 90 frames of Squad/Flags/the default on", Studio.Probe("film Squad/Flags/the default " + folder));
+                GameDatabase.Instance.databaseTexture.Remove(spaced);
                 Assert.Equal("nothing shows Nowhere/Flags/none here", Studio.Probe("look Nowhere/Flags/none x.png"));
                 Assert.Equal("the test lens looks from the player's camera", Studio.Probe("lensfrom player"));
                 Assert.Equal("the test lens looks from the side the flag faces", Studio.Probe("lensfrom"));

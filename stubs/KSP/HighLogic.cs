@@ -27,7 +27,8 @@ public static class HighLogic
 
     /// <summary>
     /// The host's scene change: the objects not kept are destroyed, the scene's own objects are
-    /// made (the editor's in EDITOR, the active vessel in FLIGHT), then the EveryScene addons.
+    /// made (the game's interface in a game scene, the editor's in EDITOR, the active vessel in
+    /// FLIGHT), then the EveryScene addons.
     /// </summary>
     public static void LoadScene(GameScenes scene)
     {
@@ -35,6 +36,7 @@ public static class HighLogic
         LoadedScene = scene;
         bool inGame = scene == GameScenes.SPACECENTER || scene == GameScenes.EDITOR || scene == GameScenes.FLIGHT;
         if (inGame && CurrentGame == null) CurrentGame = new Game();
+        if (inGame) KSP.UI.UIMasterController.Build();
         if (scene == GameScenes.EDITOR) EditorLogic.Build();
         if (scene == GameScenes.FLIGHT) FlightGlobals.Build();
         AddonLoader.Make(KSPAddon.Startup.EveryScene);

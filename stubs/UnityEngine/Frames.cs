@@ -1,7 +1,8 @@
 /*
  * Stands in for the Unity engine's frame loop, its clock, its input and its screen. The host calls
- * Frames.Run once a frame: it advances Time, sends Update to every active, enabled behaviour, then
- * OnGUI once for each IMGUI pass (Layout, the queued input's event if there is one, Repaint), then
+ * Frames.Run once a frame: it advances Time, takes the pointer's next step, sends Update to every
+ * active, enabled behaviour, then OnGUI once for each IMGUI pass (Layout, the queued input's event
+ * if there is one, the pointer's if it moved or pressed, Repaint), then
  * LateUpdate, then resumes the coroutines waiting for the end of the frame. The messages are found
  * by reflection, private ones too, as Unity finds them.
  */
@@ -83,6 +84,7 @@ namespace UnityEngine
         public static void Run()
         {
             Time.Advance();
+            Input.BeginFrame();
             SendAll(Live(), "Update");
             Resume(false);
             foreach (Event pass in Event.Passes())
@@ -129,19 +131,51 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The keys and the pointer: the host presses a key for one frame.</summary>
+    /// <summary>The keys and the pointer: the host presses a key for one frame, and drags the pointer over three.</summary>
     public static class Input
     {
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        // The pointer's steps to come, one a frame: where it goes, in pixels from the top left,
+        // and what it does there.
+        static readonly Queue<KeyValuePair<Vector2, EventType>> steps = new Queue<KeyValuePair<Vector2, EventType>>();
+        /// <summary>In pixels from the bottom left, as Unity counts: a pointer 100 pixels from the top of a 1080-pixel screen is at y 980.</summary>
         public static Vector3 mousePosition { get; set; }
+        /// <summary>What the pointer does this frame (MouseDown, MouseDrag or MouseUp), or null while it rests.</summary>
+        internal static EventType? pointer;
+        /// <summary>Where the pointer is this frame, in pixels from the top left.</summary>
+        internal static Vector2 pointerAt;
 
         /// <summary>The host presses a key; it is down in the next frame only.</summary>
         public static void Press(KeyCode key) { down.Add(key); }
 
-        public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && down.Contains(key); }
-        public static bool GetMouseButtonDown(int button) { return false; }
+        /// <summary>
+        /// The host drags the pointer, in pixels from the top left: it presses the left button at
+        /// from in the next frame, moves to to with the button held in the frame after, and lets go
+        /// there in the third. From a point to the same point, it is a click.
+        /// </summary>
+        public static void Drag(Vector2 from, Vector2 to)
+        {
+            steps.Enqueue(new KeyValuePair<Vector2, EventType>(from, EventType.MouseDown));
+            steps.Enqueue(new KeyValuePair<Vector2, EventType>(to, EventType.MouseDrag));
+            steps.Enqueue(new KeyValuePair<Vector2, EventType>(to, EventType.MouseUp));
+        }
 
-        internal static void EndFrame() { down.Clear(); }
+        public static bool GetKeyDown(KeyCode key) { return key != KeyCode.None && down.Contains(key); }
+        /// <summary>True in the frame of the left button's press only.</summary>
+        public static bool GetMouseButtonDown(int button) { return button == 0 && pointer == EventType.MouseDown; }
+
+        // The pointer's next step, taken as the frame begins, before Update.
+        internal static void BeginFrame()
+        {
+            pointer = null;
+            if (steps.Count == 0) return;
+            KeyValuePair<Vector2, EventType> step = steps.Dequeue();
+            pointerAt = step.Key;
+            pointer = step.Value;
+            mousePosition = new Vector3(step.Key.x, Screen.height - step.Key.y, 0f);
+        }
+
+        internal static void EndFrame() { down.Clear(); pointer = null; }
     }
 
     /// <summary>The screen: 1920 by 1080 unless the host sets it.</summary>

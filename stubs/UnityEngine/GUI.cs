@@ -3,7 +3,9 @@
  * styles, skins and Event. Nothing is drawn and nothing is laid out: every control returns what it
  * was given, except for the one input the host queues with GUI.Queue. That input is sent in the
  * frame's OnGUI passes (Layout, then the input's event, then Repaint), and during its event the
- * first enabled control showing its text takes it, once.
+ * first enabled control showing its text takes it, once. A frame in which the host's pointer
+ * (Input.Drag) presses, drags or lets go has a pass of that event too, at the pointer's place; a
+ * window's DragWindow moves it.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,6 +44,14 @@ namespace UnityEngine
                 yield return input;
                 GUI.Unused = GUI.input != null;
                 GUI.input = null;
+            }
+            if (Input.pointer != null)
+            {
+                // At the pointer, in pixels from the top left; a window's function gets it in its
+                // own points.
+                Event moved = Pass(Input.pointer.Value, null);
+                moved.mousePosition = Input.pointerAt;
+                yield return moved;
             }
             yield return Pass(EventType.Repaint, null);
         }
@@ -156,7 +166,38 @@ namespace UnityEngine
             GUIUtility.keyboardControl = focus == null ? 0 : 1;
         }
 
-        public static void DragWindow(Rect position) { }
+        internal static int drawing;        // the id of the window being drawn
+        internal static Rect placed;        // its rect, as DragWindow moves it
+        static int dragged;                 // the window a press on its strip holds, 0 for none
+        static Vector2 held;                // the point of it held, in its points
+
+        /// <summary>
+        /// A left press in position (in the window's points) holds the window being drawn; the
+        /// drag that follows moves it so that the point held stays under the pointer, and the
+        /// release lets it go. GUILayout.Window returns the rect moved.
+        /// </summary>
+        public static void DragWindow(Rect position)
+        {
+            Event e = Event.current;
+            if (e.type == EventType.MouseDown && e.button == 0 && position.Contains(e.mousePosition))
+            {
+                dragged = drawing;
+                held = e.mousePosition;
+                e.Use();
+            }
+            else if (e.type == EventType.MouseDrag && dragged == drawing)
+            {
+                // Held 10 points from the window's left and dragged to 110, the window moves 100.
+                placed.x += e.mousePosition.x - held.x;
+                placed.y += e.mousePosition.y - held.y;
+                e.Use();
+            }
+            else if (e.type == EventType.MouseUp && dragged == drawing)
+            {
+                dragged = 0;
+                e.Use();
+            }
+        }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
@@ -191,10 +232,21 @@ namespace UnityEngine
         public static GUILayoutOption Height(float height) { return option; }
         public static GUILayoutOption ExpandWidth(bool expand) { return option; }
 
+        /// <summary>
+        /// Runs the window's function with the pointer in the window's points: through the
+        /// matrix's scale, less the window's place, so at scale 1.5 the screen's pixel 900 is
+        /// point 600, and 100 in a window at 500. Gives the rect as DragWindow left it.
+        /// </summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
+            Event e = Event.current;
+            Vector2 screen = e.mousePosition;
+            e.mousePosition = new Vector2(screen.x / GUI.matrix.m00 - screenRect.x, screen.y / GUI.matrix.m11 - screenRect.y);
+            GUI.drawing = id;
+            GUI.placed = screenRect;
             func(id);
-            return screenRect;
+            e.mousePosition = screen;
+            return GUI.placed;
         }
 
         public static void BeginArea(Rect screenRect) { }
