@@ -175,7 +175,7 @@ namespace UnityEngine
             mousePosition = new Vector3(step.Key.x, Screen.height - step.Key.y, 0f);
         }
 
-        internal static void EndFrame() { down.Clear(); pointer = null; }
+        internal static void EndFrame() { down.Clear(); }
     }
 
     /// <summary>The screen: 1920 by 1080 unless the host sets it.</summary>
