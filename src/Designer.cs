@@ -1110,7 +1110,7 @@ namespace FlagStudio
                     foreach (string path in Directory.GetFiles(Designs, "*.cfg"))
                     {
                         string name = Path.GetFileNameWithoutExtension(path);
-                        if (!name.StartsWith("_", StringComparison.Ordinal)) designs.Add(name);   // not the one kept between openings of the window
+                        if (name != "_working") designs.Add(name);   // not the one kept between openings of the window
                     }
             }
             catch (Exception) { }

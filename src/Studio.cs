@@ -181,10 +181,10 @@ namespace FlagStudio
                 DontDestroyOnLoad(lens.gameObject);
             }
             // Both textures are made again only when the size changes, for example when a 640 by
-            // 400 look follows a 384 by 240 film.
+            // 400 look follows a 384 by 240 film; the old pair is destroyed so none pile up.
             if (lensTarget == null || lensTarget.width != w || lensTarget.height != h)
             {
-                if (lensTarget != null) { lensTarget.Release(); }
+                if (lensTarget != null) { lensTarget.Release(); Destroy(lensTarget); Destroy(lensRead); }
                 lensTarget = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32);
                 lensRead = new Texture2D(w, h, TextureFormat.RGB24, false);
             }
