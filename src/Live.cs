@@ -96,7 +96,7 @@ namespace FlagStudio
         /// A snapshot of one file from a single listing pass; url is the path below GameData with
         /// forward slashes and no extension.
         /// </summary>
-        sealed class File1
+        sealed class Listed
         {
             public string path, url;
             public long size;
@@ -282,20 +282,20 @@ namespace FlagStudio
                 foreach (KeyValuePair<string, Seen> item in wrote) seen[item.Key] = item.Value;
                 wrote.Clear();
             }
-            List<File1> files = new List<File1>();
+            List<Listed> files = new List<Listed>();
             HashSet<string> gifs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string folderPath in folders)
             {
-                string[] found;
-                try { found = Directory.GetFiles(folderPath); }
+                string[] paths;
+                try { paths = Directory.GetFiles(folderPath); }
                 catch (Exception) { continue; }
-                foreach (string file in found)
+                foreach (string file in paths)
                 {
                     string kind = Path.GetExtension(file).ToLowerInvariant();
                     bool gif = kind == ".gif";
                     if (!gif && !IsPicture(kind)) continue;
                     FileInfo info = new FileInfo(file);
-                    File1 one = new File1 { path = file, gif = gif };
+                    Listed one = new Listed { path = file, gif = gif };
                     // A file that vanished between the listing and this read is skipped.
                     try { one.size = info.Length; one.written = info.LastWriteTimeUtc; }
                     catch (Exception) { continue; }
@@ -311,7 +311,7 @@ namespace FlagStudio
             }
             fileCount = files.Count;
             HashSet<string> present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (File1 one in files)
+            foreach (Listed one in files)
             {
                 present.Add(one.path);
                 Seen rec;
@@ -361,7 +361,7 @@ namespace FlagStudio
         }
 
         /// <summary>Reads one file; a picture that is not yet whole is tried again and given up after five tries, an unreadable file after thirty.</summary>
-        static bool Take(File1 one, Seen s)
+        static bool Take(Listed one, Seen s)
         {
             byte[] bytes;
             // Each failed read counts one try; the thirtieth gives up with a failure for Put to
@@ -385,7 +385,7 @@ namespace FlagStudio
         /// <summary>
         /// Returns true so the file stops waiting until it changes again or Again is called.
         /// </summary>
-        static bool Give(File1 one, string why)
+        static bool Give(Listed one, string why)
         {
             lock (gate) found.Enqueue(new Found { url = one.url, path = one.path, failed = why });
             return true;
