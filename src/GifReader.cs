@@ -22,7 +22,7 @@ namespace FlagStudio
         /// </summary>
         public static Gif Read(byte[] b, int largest, long mostBytes)
         {
-            if (b.Length < 13 || b[0] != (byte)'G' || b[1] != (byte)'I' || b[2] != (byte)'F')
+            if (b.Length < 13 || b[0] != 'G' || b[1] != 'I' || b[2] != 'F')
                 throw new FormatException("is not a GIF");
 
             int screenW = b[6] | b[7] << 8;
@@ -110,8 +110,7 @@ namespace FlagStudio
                         int howToClear = (flag >> 2) & 7;
                         method = howToClear == 4 ? 3 : howToClear;
                         delay = b[at + 2] | b[at + 3] << 8;
-                        int tran = (flag & 1) != 0 ? b[at + 4] : -1;
-                        transparent = tran;
+                        transparent = (flag & 1) != 0 ? b[at + 4] : -1;
                     }
                     // Whichever block this was, at now points at its first sub-block length.
                     at = Skip(b, at);
@@ -166,12 +165,12 @@ namespace FlagStudio
 
                 // The delay is in hundredths of a second: 5 gives 50 milliseconds, while 0 or 1
                 // gives 100.
-                int seconds = delay <= 1 ? 100 : delay * 10;
+                int milliseconds = delay <= 1 ? 100 : delay * 10;
                 // With thin 3, pictures 0, 3 and 6 are kept. The delays of pictures 1 and 2 are
                 // added to picture 0's, so the total play time stays the same; past the frame cap,
                 // all remaining time goes to the last kept frame.
-                if (picture % thin == 0 && g.frames.Count < MostFrames) { g.frames.Add(Chain(canvas, screenW, screenH, wide, high)); g.delays.Add(seconds); }
-                else if (g.delays.Count > 0) g.delays[g.delays.Count - 1] += seconds;
+                if (picture % thin == 0 && g.frames.Count < MostFrames) { g.frames.Add(Chain(canvas, screenW, screenH, wide, high)); g.delays.Add(milliseconds); }
+                else if (g.delays.Count > 0) g.delays[g.delays.Count - 1] += milliseconds;
                 picture++;
 
                 prevMethod = method;
@@ -244,28 +243,28 @@ namespace FlagStudio
                                 bl += canvas[at + 2] * alpha; al += alpha; taken++;
                             }
                         }
-                        int out1 = ((h - 1 - y) * w + x) * 4;
+                        int to = ((h - 1 - y) * w + x) * 4;
                         // Colour is weighted by alpha, so clear pixels add nothing. An opaque red
                         // pixel boxed with a clear one gives red at alpha (255 + 1) / 2 = 128. A
                         // fully clear box stays all zero.
                         if (al > 0)
                         {
-                            pixels[out1] = (byte)(r / al);
-                            pixels[out1 + 1] = (byte)(g / al);
-                            pixels[out1 + 2] = (byte)(bl / al);
-                            pixels[out1 + 3] = (byte)((al + taken / 2) / taken);
+                            pixels[to] = (byte)(r / al);
+                            pixels[to + 1] = (byte)(g / al);
+                            pixels[to + 2] = (byte)(bl / al);
+                            pixels[to + 3] = (byte)((al + taken / 2) / taken);
                         }
                     }
                 }
             }
 
             // Each level is halved from the one just written before it, until 1 by 1.
-            int at2 = 0, cw = w, ch = h;
+            int level = 0, cw = w, ch = h;
             while (cw > 1 || ch > 1)
             {
                 int nw = Math.Max(1, cw >> 1), nh = Math.Max(1, ch >> 1);
-                Half(pixels, at2, cw, ch, at2 + cw * ch * 4, nw, nh);
-                at2 += cw * ch * 4;
+                Half(pixels, level, cw, ch, level + cw * ch * 4, nw, nh);
+                level += cw * ch * 4;
                 cw = nw; ch = nh;
             }
             return pixels;
