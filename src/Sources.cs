@@ -185,7 +185,7 @@ namespace FlagStudio
                 float u0 = g.uvBottomLeft.x * iw, v0 = g.uvBottomLeft.y * ih;
                 float ux = (g.uvBottomRight.x - g.uvBottomLeft.x) * iw / gw, uy = (g.uvBottomRight.y - g.uvBottomLeft.y) * ih / gw;
                 float vx = (g.uvTopLeft.x - g.uvBottomLeft.x) * iw / gh, vy = (g.uvTopLeft.y - g.uvBottomLeft.y) * ih / gh;
-                int left1 = shift + at[i] + g.minX;
+                int left = shift + at[i] + g.minX;
                 for (int jy = 0; jy < gh; jy++)
                 {
                     int ky = top - (g.minY + jy);
@@ -193,7 +193,7 @@ namespace FlagStudio
                     float oy = jy + 0.5f;
                     for (int jx = 0; jx < gw; jx++)
                     {
-                        int kx = left1 + jx;
+                        int kx = left + jx;
                         if (kx < 0 || kx >= w) continue;
                         float ox = jx + 0.5f;
                         int bx = (int)(u0 + ux * ox + vx * oy), by = (int)(v0 + uy * ox + vy * oy);
