@@ -296,8 +296,8 @@ namespace FlagStudio
 
         // A ring holding the time that Update and OnGUI spent in each of the last frames.
         private const int Frames = 600;
-        private static readonly double[] updates = new double[600];
-        private static readonly double[] guis = new double[600];
+        private static readonly double[] updates = new double[Frames];
+        private static readonly double[] guis = new double[Frames];
         private static int frameNow = -1;
 
         // Adds the time since began to this frame's count for Update or OnGUI.
