@@ -445,7 +445,7 @@ namespace FlagStudio
             float scale = Scale;
             // The incoming GUI matrix is restored at the end, so whatever is drawn after this is
             // not scaled.
-            Matrix4x4 scaled = GUI.matrix;
+            Matrix4x4 was = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             // For example, a 1920 by 1080 screen at scale 1.5 is 1280 by 720 points.
             float W = Screen.width / scale, H = Screen.height / scale;   // the screen, in the window's points
@@ -468,7 +468,7 @@ namespace FlagStudio
             drawnFrame = Time.frameCount;       // for the shield
             // Read after the window is drawn.
             typing = (GUI.GetNameOfFocusedControl() ?? "").StartsWith(Typed, StringComparison.Ordinal);
-            GUI.matrix = scaled;
+            GUI.matrix = was;
         }
 
         static void Window(int id)
@@ -734,7 +734,7 @@ namespace FlagStudio
             }
             if (GUILayout.Button("+ Stripes"))
             {
-                Later(() => Add(new Layer { x = 0.5f, y = 0.5f, w = 1.6f, h = 1f, paint = Colouring.Stripes, stripes = 5,
+                Later(() => Add(new Layer { x = 0.5f, y = 0.5f, w = Design.Aspect, h = 1f, paint = Colouring.Stripes, stripes = 5,
                     a = new Color(0.784f, 0.063f, 0.18f), b = new Color(1f, 1f, 1f) }, Form.Rectangle));
             }
             if (GUILayout.Button("+ Words"))
@@ -924,7 +924,7 @@ namespace FlagStudio
             GUILayout.BeginHorizontal();
             // A text layer gets half the height; other layers get 1.6 by 1, the shape of both flag
             // sizes, since 512 by 320 and 256 by 160 are 1.6 to 1.
-            if (GUILayout.Button("The whole flag")) { l.x = 0.5f; l.y = 0.5f; l.turn = 0f; if (shown == Kind.Text) l.h = 0.5f; else { l.w = 1.6f; l.h = 1f; } }
+            if (GUILayout.Button("The whole flag")) { l.x = 0.5f; l.y = 0.5f; l.turn = 0f; if (shown == Kind.Text) l.h = 0.5f; else { l.w = Design.Aspect; l.h = 1f; } }
             if (GUILayout.Button("In the middle")) { l.x = 0.5f; l.y = 0.5f; }
             if (GUILayout.Button("Level")) l.turn = 0f;
             GUILayout.EndHorizontal();
@@ -1275,8 +1275,7 @@ namespace FlagStudio
                     // Each picture's own texture is its button.
                     if (GUILayout.Button(info.texture, GUILayout.Width(86f), GUILayout.Height(56f)))
                     {
-                        string url = info.name;     // for the lambda's sake
-                        Later(() => Chose(url));
+                        Later(() => Chose(info.name));
                     }
                     // The label is the name after the last slash, cut to 13 characters and an
                     // ellipsis when it is longer than 14.
@@ -1296,7 +1295,7 @@ namespace FlagStudio
         {
             Texture2D tex = GameDatabase.Instance.GetTexture(url, false);
             // The texture's aspect, or 1.6 when the texture is not found.
-            float aspect = tex != null && tex.height > 0 ? (float)tex.width / tex.height : 1.6f;
+            float aspect = tex != null && tex.height > 0 ? (float)tex.width / tex.height : Design.Aspect;
             if (startFromFlag)
             {
                 Design flag = new Design();
@@ -1361,10 +1360,10 @@ namespace FlagStudio
         {
             StringBuilder text = new StringBuilder();
             // A null name becomes empty, and then Save falls back to "My flag".
-            string said = name ?? "";
-            for (int r = 0; r < said.Length; r++)
+            string given = name ?? "";
+            for (int r = 0; r < given.Length; r++)
             {
-                char c = said[r];
+                char c = given[r];
                 // char.IsLetterOrDigit accepts letters and digits of any script. "  Flag: One! "
                 // becomes "Flag One".
                 if (char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_') text.Append(c);
@@ -1389,9 +1388,9 @@ namespace FlagStudio
                 int w = design.width, h = design.Height;
                 // Unlike the preview, this paint runs on the main thread at full size. Its raw
                 // RGBA32 pixels are made into a texture only so that it can be encoded as a PNG.
-                byte[] png = Painter.Paint(Snapshot(design), w, h);
+                byte[] pixels = Painter.Paint(Snapshot(design), w, h);
                 Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
-                tex.LoadRawTextureData(png);
+                tex.LoadRawTextureData(pixels);
                 tex.Apply(false);
                 byte[] bytes = tex.EncodeToPNG();
                 UnityEngine.Object.Destroy(tex);
@@ -1481,43 +1480,43 @@ namespace FlagStudio
             // The first word is the command and the rest its argument: "move 0.3 0.7" gives "move"
             // and "0.3 0.7".
             string[] parts = (arg ?? "").Trim().Split(new[] { ' ' }, 2);
-            string a = parts[0].ToLowerInvariant();
-            string b = parts.Length > 1 ? parts[1].Trim() : "";
+            string verb = parts[0].ToLowerInvariant();
+            string rest = parts.Length > 1 ? parts[1].Trim() : "";
             // Opens the window if needed, so commands always work on a design.
             if (!open) Show();
             // touched makes the next Step compare keys and paint if the command changed the
             // design.
             touched = true;
 
-            switch (a)
+            switch (verb)
             {
                 // A number that does not parse is 0, and any number is clamped to the starts there
                 // are.
-                case "start": int from; int.TryParse(b, out from); New(Design.Start(Mathf.Clamp(from, 0, Design.Starts.Length - 1))); return "started from " + Design.Starts[Mathf.Clamp(from, 0, Design.Starts.Length - 1)];
-                case "words": Remember(); Layer txt = new Layer { kind = Kind.Text }; txt.text = b.Length > 0 ? b : "KERBAL"; txt.x = 0.5f; txt.y = 0.8f; txt.h = 0.16f; txt.a = Color.white; txt.bold = true; Add(txt, Form.Rectangle); return "words added";
+                case "start": int from; int.TryParse(rest, out from); New(Design.Start(Mathf.Clamp(from, 0, Design.Starts.Length - 1))); return "started from " + Design.Starts[Mathf.Clamp(from, 0, Design.Starts.Length - 1)];
+                case "words": Remember(); Layer txt = new Layer { kind = Kind.Text }; txt.text = rest.Length > 0 ? rest : "KERBAL"; txt.x = 0.5f; txt.y = 0.8f; txt.h = 0.16f; txt.a = Color.white; txt.bold = true; Add(txt, Form.Rectangle); return "words added";
                 case "focus":
                     // "none" makes focusNext empty, which focuses nothing at the next layout.
-                    focusNext = b == "none" ? "" : Typed + (b.Length > 0 ? b : "name");
+                    focusNext = rest == "none" ? "" : Typed + (rest.Length > 0 ? rest : "name");
                     return "the keys go to " + (focusNext.Length > 0 ? focusNext : "nothing") + " from the next frame";
-                case "view": switch (b) { case "open": view = View.Open; break; case "pictures": view = View.Pictures; break; case "fonts": view = View.Fonts; break; default: view = View.Layer; break; }; return "the view is " + view;
+                case "view": switch (rest) { case "open": view = View.Open; break; case "pictures": view = View.Pictures; break; case "fonts": view = View.Fonts; break; default: view = View.Layer; break; }; return "the view is " + view;
                 case "fonts": return Sources.Installed.Length + " fonts: " + string.Join(", ", Sources.Installed, 0, Math.Min(12, Sources.Installed.Length));
                 case "save": Save(null); return said;
                 case "craft": Save("craft"); return said;
                 case "typing": return "typing " + typing + "; the keys locked from the game: " + InputLockManager.IsLocked((ControlTypes)319882983748136957L);
                 case "counts": return Counts() + "; " + Sources.Said();
                 case "agency": Save("agency"); return said;
-                case "name": design.name = b; return "named " + b;
+                case "name": design.name = rest; return "named " + rest;
                 case "layers": { System.Text.StringBuilder l = new System.Text.StringBuilder(); for (int r = 0; r < design.layers.Count; r++) l.Append(r == selected ? "*" : "").Append(design.layers[r].Title).Append("; "); return l.ToString(); }
                 // Both coordinates parse with invariant culture and are set without the drag's
                 // clamp; Remember runs first so the move can be undone.
-                case "move": if (selected < 0 || selected >= design.layers.Count) return "no layer chosen"; string[] p = b.Split(' '); float px, py; if (p.Length < 2 || !float.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out px) || !float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out py)) return "move X Y"; Remember(); design.layers[selected].x = px; design.layers[selected].y = py; return "moved to " + px + ", " + py;
-                case "text": if (selected < 0 || selected >= design.layers.Count || design.layers[selected].kind != Kind.Text) return "no words chosen"; Remember(); design.layers[selected].text = b; return "the words are " + b;
-                case "font": if (selected < 0 || selected >= design.layers.Count || design.layers[selected].kind != Kind.Text) return "no words chosen"; Remember(); design.layers[selected].font = b; return "the font is " + (b.Length > 0 ? b : "the game's own");
-                case "picture": Remember(); Add(new Layer { kind = Kind.Picture, x = 0.5f, y = 0.5f, w = 0.6f, h = 0.6f }, Form.Rectangle); startFromFlag = false; Chose(b); return "a picture of " + b;
+                case "move": if (selected < 0 || selected >= design.layers.Count) return "no layer chosen"; string[] p = rest.Split(' '); float px, py; if (p.Length < 2 || !float.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out px) || !float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out py)) return "move X Y"; Remember(); design.layers[selected].x = px; design.layers[selected].y = py; return "moved to " + px + ", " + py;
+                case "text": if (selected < 0 || selected >= design.layers.Count || design.layers[selected].kind != Kind.Text) return "no words chosen"; Remember(); design.layers[selected].text = rest; return "the words are " + rest;
+                case "font": if (selected < 0 || selected >= design.layers.Count || design.layers[selected].kind != Kind.Text) return "no words chosen"; Remember(); design.layers[selected].font = rest; return "the font is " + (rest.Length > 0 ? rest : "the game's own");
+                case "picture": Remember(); Add(new Layer { kind = Kind.Picture, x = 0.5f, y = 0.5f, w = 0.6f, h = 0.6f }, Form.Rectangle); startFromFlag = false; Chose(rest); return "a picture of " + rest;
                 case "blocker": return Blocker.Said();
                 // The default reports the message, the length of the painted key, and the design's
                 // name and layer count.
-                default: string at2 = said + " | painted " + (painted ?? "nothing").Length + " | " + (design == null ? "no design" : design.name + ", " + design.layers.Count + " layers"); return at2;
+                default: return said + " | painted " + (painted ?? "nothing").Length + " | " + (design == null ? "no design" : design.name + ", " + design.layers.Count + " layers");
             }
         }
 
@@ -1538,19 +1537,19 @@ namespace FlagStudio
             if (HighLogic.Skin != null) GUI.skin = HighLogic.Skin;
             // The game's scale, clamped as in Scale but not shrunk to fit the screen.
             float scale = Mathf.Clamp(GameSettings.UI_SCALE, 0.5f, 2.5f);
-            Matrix4x4 scaled = GUI.matrix;
+            Matrix4x4 was = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             float W = Screen.width / scale, H = Screen.height / scale;
 
             // Without the browser's place, the button is centred at the top of the screen.
             Rect where = new Rect(W * 0.5f - 160f, 10f, 320f, 64f);
-            Rect list;
-            if (ListOnScreen(out list))
+            Rect browser;
+            if (ListOnScreen(out browser))
             {
                 // The browser's rect is in screen pixels, so it is divided by the scale into
                 // points, and the button is centred on it and kept on screen.
-                float x = Mathf.Clamp(list.center.x / scale - 160f, 0f, Mathf.Max(0f, W - 320f));
-                float below = list.yMax / scale + 6f, above = list.yMin / scale - 70f;
+                float x = Mathf.Clamp(browser.center.x / scale - 160f, 0f, Mathf.Max(0f, W - 320f));
+                float below = browser.yMax / scale + 6f, above = browser.yMin / scale - 70f;
                 // Below the browser when 64 points fit under it, otherwise above when there is
                 // room, otherwise the default at the top.
                 if (below + 64f <= H) where = new Rect(x, below, 320f, 64f);
@@ -1565,7 +1564,7 @@ namespace FlagStudio
             GUILayout.Label("Saved flags join this list when it is next opened.", Keystone.Host.Small);
             GUILayout.EndArea();
 
-            GUI.matrix = scaled;
+            GUI.matrix = was;
         }
 
         /// <summary>
@@ -1599,8 +1598,8 @@ namespace FlagStudio
             // If the field is not found, listWindow stays null, the lookup is repeated on later
             // calls, and the browser counts as not shown.
             if (listWindow == null) listWindow = typeof(FlagBrowser).GetField("dialog", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            PopupDialog window = listWindow == null ? null : listWindow.GetValue(list) as PopupDialog;
-            RectTransform area = window != null ? window.transform as RectTransform : null;
+            PopupDialog dialog = listWindow == null ? null : listWindow.GetValue(list) as PopupDialog;
+            RectTransform area = dialog != null ? dialog.transform as RectTransform : null;
             Camera camera = KSP.UI.UIMasterController.Instance != null ? KSP.UI.UIMasterController.Instance.uiCamera : null;
             if (area == null || camera == null) return false;
             area.GetWorldCorners(corners);
